@@ -1,0 +1,27 @@
+using Microsoft.Office.Interop.Excel;
+
+namespace ExcelRefresh.Excel
+{
+	public static class WorkbookExtensions
+	{
+		/// <summary>
+		/// Stores the value as a custom document property of the workbook.
+		/// </summary>
+		public static void SetDocumentProperty(this Workbook book, string propertyName, string propertyValue)
+		{
+			var properties = (ICustomProperties)book.CustomDocumentProperties;
+			properties.Add(propertyName, propertyValue);
+		}
+
+		/// <summary>
+		/// Returns the property's value, or null when the lookup yields no property.
+		/// </summary>
+		static object GetDocumentProperty(this Workbook book, string propertyName)
+		{
+			var properties = (ICustomProperties)book.CustomDocumentProperties;
+			CustomProperty customProperty = properties[propertyName];
+			if (customProperty != null) return customProperty.Value;
+			return null;
+		}
+	}
+}
