@@ -1,15 +1,13 @@
 using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using static ExcelRefresh.Com.User32;
 
 namespace ExcelRefresh.Com
 {
 	[System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Maintainability", "CA1001:TypesThatOwnDisposableFieldsShouldBeDisposable")]
 	public sealed class OutOfProcess<T> : IDisposable where T : class
 	{
-		[DllImport("user32.dll")]
-		static extern int GetWindowThreadProcessId(int hWnd, out int lpdwProcessId);
-
 		public readonly Process Process;
 		readonly OleMessageFilter _filter;
 		
@@ -41,5 +39,14 @@ namespace ExcelRefresh.Com
 			_filter.Dispose();
 			if (!Process.HasExited) Process.Kill();
 		}
+	}
+
+	/// <summary>
+	/// Holds OutOfProcess' import, since a generic type can't hold one.
+	/// </summary>
+	static class User32
+	{
+		[DllImport("user32.dll")]
+		internal static extern int GetWindowThreadProcessId(int hWnd, out int lpdwProcessId);
 	}
 }

@@ -26,6 +26,31 @@ namespace ExcelRefresh.Excel
             UsingWorkbook(file.FilePath, book => ProcessExcelWorkbook(file, book, startTime));
         }
 
+        /// <summary>
+        /// Refreshes the workbook in one pass, copies it to backupPath when one is given, then
+        /// saves it in place when savePath is the input file, else to savePath.
+        /// </summary>
+        public static void RefreshWorkbook(string fileName, string savePath, string backupPath)
+        {
+            UsingWorkbook(fileName, book =>
+            {
+                var startTime = DateTime.Now;
+                RefreshPowerPivot(book, startTime);
+                ProcessAllRefreshables(book, startTime);
+
+                if (backupPath != null)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(backupPath)));
+                    book.SaveCopyAs(backupPath);
+                }
+
+                if (savePath == fileName)
+                    book.Save();
+                else
+                    book.SaveAs(savePath, AccessMode: XlSaveAsAccessMode.xlNoChange);
+            });
+        }
+
         private static void ProcessEmbeddedCube(FileToRefresh file, Workbook book)
         {
             // A read-only open means another user holds the file. Throwing here skips the whole
@@ -100,6 +125,7 @@ namespace ExcelRefresh.Excel
                 if (!string.IsNullOrEmpty(copyDestinationPath) && !file.RootPath.StartsWith(copyDestinationPath))
                 {
                     var destination = file.FilePath.Replace(file.RootPath, copyDestinationPath);
+                    Directory.CreateDirectory(Path.GetDirectoryName(destination));
                     // After SaveAs the book's FullName is the copy, so the second CreateArchive
                     // backs up the copy in its own folder.
                     book.SaveAs(destination, AccessMode: XlSaveAsAccessMode.xlNoChange);

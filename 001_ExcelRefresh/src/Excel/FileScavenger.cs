@@ -18,10 +18,10 @@ namespace ExcelRefresh.Excel
 		{
 			_folders = folders;
 			_files = files;
+			_tickTock = new Timer(CheckForFiles, null, TimeSpan.FromSeconds(120), TimeSpan.FromSeconds(120));
 			// First scan runs on the calling thread, so stale files are queued before the
 			// constructor returns.
 			CheckForFiles(null);
-			_tickTock = new Timer(CheckForFiles, null, TimeSpan.Zero, TimeSpan.FromSeconds(120));
 		}
 
 		public void Dispose()

@@ -1,0 +1,11 @@
+using System;
+
+namespace ExcelRefresh.Excel
+{
+	public class FileInUseException : Exception
+	{
+		public FileInUseException(string message) : base(message)
+		{
+		}
+	}
+}
