@@ -83,7 +83,7 @@ namespace RefreshExcel
             {
                 // Without /S the workbook is saved over the input file. A null backup path is
                 // passed through as is.
-                ExcelUtilities.RefreshWorkbook(fileName, savePath ?? fileName, backupPath);
+                ExcelHelpers.RefreshWorkbook(fileName, savePath ?? fileName, backupPath);
             }
             catch (Exception ex)
             {
