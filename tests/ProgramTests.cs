@@ -4,6 +4,7 @@ using System.Configuration.Install;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using ServiceUtilities.Example;
 using Xunit;
@@ -92,6 +93,8 @@ namespace ExcelRefresh.Tests
 			var error = Assert.Throws<TargetInvocationException>(() => afterInstall.Invoke(installer.ServiceInstaller, new object[] { new Hashtable() }));
 			Assert.IsType<NotImplementedException>(error.InnerException);
 			Assert.Contains("ServiceControllerExtensions.StartService", error.InnerException.StackTrace);
+			// SetRecoveryOptions hands the service manager a SERVICE_FAILURE_ACTIONS: five fields of a pointer's size.
+			Assert.Equal(5 * IntPtr.Size, Marshal.SizeOf(typeof(ServiceUtilities.ServiceFailureActions)));
 		}
 	}
 }

@@ -13,11 +13,11 @@ namespace ExcelRefreshCmd
             Console.WriteLine("Excel Refresher (Command-Line Version) Started.");
             Console.WriteLine();
 
-            //Run the Excel Refresh engine.
-            TestNewExcelEngine();
-
             //Attach an event handler, the final safety net
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
+
+            //Run the Excel Refresh engine.
+            TestNewExcelEngine();
         }
 
         private static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)

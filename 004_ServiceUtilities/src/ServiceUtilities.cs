@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Linq;
 using System.ServiceProcess;
 using System.Security;
@@ -58,19 +59,19 @@ namespace ServiceUtilities
         static void WithServiceHandle(string serviceName, Action<IntPtr> useHandle)
         {
             IntPtr scmHndl = Win32.OpenSCManager(null, null, Win32.SC_MANAGER_ALL_ACCESS); // 0xf003f 
-            if (scmHndl.ToInt32() <= 0)
+            if (scmHndl.ToInt64() <= 0)
                 throw new Exception("Failed to Open Service Control Manager");
 
             try
             {
                 IntPtr lockHndl = Win32.LockServiceDatabase(scmHndl);
-                if (lockHndl.ToInt32() <= 0)
+                if (lockHndl.ToInt64() <= 0)
                     throw new Exception("Failed to Lock Service Database for Write");
 
                 try
                 {
                     IntPtr svcHndl = Win32.OpenService(scmHndl, serviceName, Win32.SERVICE_ALL_ACCESS);
-                    if (svcHndl.ToInt32() <= 0)
+                    if (svcHndl.ToInt64() <= 0)
                         throw new Exception("Failed to Open Service ");
 
                     try
@@ -123,16 +124,16 @@ namespace ServiceUtilities
                     cActions = failureActions.Length,
                     lpCommand = commandToExecuteOnFail,
                     lpRebootMsg = rebootMessage,
-                    lpsaActions = flatPointer.ToInt32()
+                    lpsaActions = flatPointer
                 };
 
-                // Only access denied raises an exception. Any other failure from this call returns
-                // without error.
+                // Access denied raises a SecurityException, any other failure a Win32Exception.
                 if (!Win32.ChangeServiceFailureActions(svcHndl, Win32.SERVICE_CONFIG_FAILURE_ACTIONS, ref data))
                 {
-                    int lasterror = Win32.GetLastError();
+                    int lasterror = Marshal.GetLastWin32Error();
                     if (lasterror == Win32.ERROR_ACCESS_DENIED)
                         throw new SecurityException("Access Denied while setting Failure Actions");
+                    throw new Win32Exception(lasterror);
                 }
             }
             finally
@@ -172,7 +173,7 @@ namespace ServiceUtilities
                 int returnLength = 0;
 
                 // Throws only when the call reports failure and the last error is non-zero.
-                if (!Win32.AdjustTokenPrivileges(tokenHandle, false, ref newPrivileges, 0, IntPtr.Zero, ref returnLength) && Win32.GetLastError() != 0)
+                if (!Win32.AdjustTokenPrivileges(tokenHandle, false, ref newPrivileges, 0, IntPtr.Zero, ref returnLength) && Marshal.GetLastWin32Error() != 0)
                     throw new SecurityException("Failed to grant shutdown privilege");
             }
             finally
@@ -216,7 +217,7 @@ namespace ServiceUtilities
             IntPtr hSCManager
             );
 
-        [DllImport("advapi32.dll", EntryPoint = "ChangeServiceConfig2")]
+        [DllImport("advapi32.dll", EntryPoint = "ChangeServiceConfig2", SetLastError = true)]
         public static extern bool ChangeServiceFailureActions(
             IntPtr hService,
             int dwInfoLevel,
@@ -251,7 +252,7 @@ namespace ServiceUtilities
         public const int ERROR_ACCESS_DENIED = 5;
 
 
-        [DllImport("advapi32.dll", EntryPoint = "AdjustTokenPrivileges")]
+        [DllImport("advapi32.dll", EntryPoint = "AdjustTokenPrivileges", SetLastError = true)]
         public static extern bool AdjustTokenPrivileges(
             IntPtr TokenHandle,
             bool DisableAllPrivileges,
@@ -314,9 +315,9 @@ namespace ServiceUtilities
         public string lpCommand;
         public int cActions;
         /// <summary>
-        /// Holds the address of the unmanaged action array built in SetRecovery, stored as an int.
+        /// Holds the address of the unmanaged action array built in SetRecovery.
         /// </summary>
-        public int lpsaActions;
+        public IntPtr lpsaActions;
     }
 
 }

@@ -233,7 +233,10 @@ namespace Microsoft.Office.Interop.Excel
 			}
 		}
 
-		class CustomProperties : ICustomProperties
+		/// <summary>
+		/// The custom document properties; text ones only.
+		/// </summary>
+		public class CustomProperties
 		{
 			readonly XElement _properties;
 
@@ -242,8 +245,10 @@ namespace Microsoft.Office.Interop.Excel
 				_properties = properties;
 			}
 
-			public CustomProperty Add(string Name, object Value)
+			public CustomProperty Add(string Name, bool LinkToContent, object Type, object Value)
 			{
+				if (LinkToContent || Convert.ToInt32(Type) != 4)
+					throw new ArgumentException("Only text properties (msoPropertyTypeString, 4) not linked to content are stood in for");
 				var existing = Find(Name);
 				if (existing != null)
 					existing.Remove();
@@ -271,12 +276,6 @@ namespace Microsoft.Office.Interop.Excel
 				return _properties.Elements().FirstOrDefault(property => (string)property.Attribute("name") == name);
 			}
 		}
-	}
-
-	public interface ICustomProperties
-	{
-		CustomProperty Add(string Name, object Value);
-		CustomProperty this[object Index] { get; }
 	}
 
 	public class CustomProperty

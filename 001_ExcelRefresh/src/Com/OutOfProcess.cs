@@ -38,6 +38,7 @@ namespace ExcelRefresh.Com
 			GC.GetTotalMemory(true);
 			_filter.Dispose();
 			if (!Process.HasExited) Process.Kill();
+			Process.Dispose();
 		}
 	}
 

@@ -9,8 +9,9 @@ namespace ExcelRefresh.Excel
 		/// </summary>
 		public static void SetDocumentProperty(this Workbook book, string propertyName, string propertyValue)
 		{
-			var properties = (ICustomProperties)book.CustomDocumentProperties;
-			properties.Add(propertyName, propertyValue);
+			dynamic properties = book.CustomDocumentProperties;
+			// Not linked to content; 4 is msoPropertyTypeString.
+			properties.Add(propertyName, false, 4, propertyValue);
 		}
 
 		/// <summary>
@@ -18,8 +19,8 @@ namespace ExcelRefresh.Excel
 		/// </summary>
 		static object GetDocumentProperty(this Workbook book, string propertyName)
 		{
-			var properties = (ICustomProperties)book.CustomDocumentProperties;
-			CustomProperty customProperty = properties[propertyName];
+			dynamic properties = book.CustomDocumentProperties;
+			var customProperty = properties[propertyName];
 			if (customProperty != null) return customProperty.Value;
 			return null;
 		}
