@@ -373,9 +373,7 @@ namespace ExcelRefresh.Excel
                 .Concat(queryTables)
                 .Concat(pivotTables);
 
-            var ret = refreshables.ToArray();
-    
-            return ret;
+            return refreshables.ToArray();
         }
 
         public static void ProcessAllRefreshables(Workbook workbook, DateTime startTime)
